@@ -75,7 +75,7 @@ public class DependencyCheckService : IDependencyCheckService
     private async Task LoadDependencyStatus(DependencyInfo dependencyInfo, CancellationToken cancellationToken = default)
     {
         // A fresh cache per dependency, shared by every feed queried for it.
-        var cache = new SourceCacheContext();
+        using var cache = new SourceCacheContext();
         var packages = new List<IPackageSearchMetadata> ();
         
         foreach (var repository in _nugetSources)
@@ -128,7 +128,7 @@ public class DependencyCheckService : IDependencyCheckService
         dependencyInfo.Authors ??= current?.Authors;
         dependencyInfo.PackageIconUrl = current?.IconUrl?.ToString();
         dependencyInfo.PackageDetailsUrl = current?.PackageDetailsUrl?.ToString() ?? current?.ProjectUrl?.ToString();
-        dependencyInfo.Published = latest.Published;
+        dependencyInfo.Published = current?.Published;
         dependencyInfo.UpdateStatus();
     }
 
