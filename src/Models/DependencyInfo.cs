@@ -30,7 +30,7 @@ public class DependencyInfo
     {
         if (NuGetVersion.TryParse(version?.Trim(), out var versionObject))
         {
-            return ((SemanticVersion)versionObject).ToNormalizedString();
+            return versionObject.ToNormalizedString();
         }
         var split = (version ?? "0.0.0").Trim().Split('.');
         var major = 0;
@@ -54,7 +54,7 @@ public class DependencyInfo
         {
             tag = split[2].Split('-')[1];
         }
-        return ((SemanticVersion)new NuGetVersion(major, minor, patch, tag)).ToNormalizedString();
+        return new NuGetVersion(major, minor, patch, tag).ToNormalizedString();
     }
 
     public bool IsPreVersion => this.FullVersion.Contains('-');
@@ -73,7 +73,7 @@ public class DependencyInfo
 
     public string? PackageDetailsUrl { get; set; }
 
-    public PackageDeprecationMetadata? Deprecation { get; set; } = null!;
+    public PackageDeprecationMetadata? Deprecation { get; set; }
 
     public DependencyInfo? LatestMinorVersion { get; set; }
 
@@ -98,13 +98,13 @@ public class DependencyInfo
         return HashCode.Combine(this.Name, this.FullVersion);
     }
 
-    public static DependencyInfo Make(System.Reflection.AssemblyName assembly)
+    public static DependencyInfo Make(AssemblyName assembly)
     {
         if (assembly == null || assembly.Version == null || assembly.Name == null)
         {
             throw new NullReferenceException();
         }
-        System.Reflection.Assembly? inMemoryAssembly;
+        Assembly? inMemoryAssembly;
         // The load may fail; the attribute lookups then yield null and the referenced name's data
         // is used.
         try
@@ -115,8 +115,8 @@ public class DependencyInfo
         {
             inMemoryAssembly = null;
         }
-        var informationVersionAttribute = inMemoryAssembly?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>();
-        var companyAttribute = inMemoryAssembly?.GetCustomAttribute<System.Reflection.AssemblyCompanyAttribute>();
+        var informationVersionAttribute = inMemoryAssembly?.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
+        var companyAttribute = inMemoryAssembly?.GetCustomAttribute<AssemblyCompanyAttribute>();
         // Prefers the informational version, then the loaded assembly's version, then the
         // referenced version.
         return new DependencyInfo(assembly.Name, (informationVersionAttribute?.InformationalVersion ?? inMemoryAssembly?.GetName()?.Version?.ToString(4)) ?? assembly.Version.ToString(4))
@@ -127,20 +127,19 @@ public class DependencyInfo
 
     public static DependencyInfo Make(IPackageSearchMetadata latest)
     {
-        var just_checked = new DependencyInfo(latest.Identity.Id, latest.Identity.Version.ToString())
+        return new DependencyInfo(latest.Identity.Id, latest.Identity.Version.ToString())
         {
 
             PackageIconUrl = latest.IconUrl?.ToString(),
 
-            PackageDetailsUrl = latest?.PackageDetailsUrl?.ToString() ?? latest?.ProjectUrl?.ToString(),
+            PackageDetailsUrl = latest.PackageDetailsUrl?.ToString() ?? latest.ProjectUrl?.ToString(),
 
-            Published = latest!.Published,
+            Published = latest.Published,
 
             Authors = latest.Authors,
 
             Vulnerabilities = latest.Vulnerabilities ?? Array.Empty<PackageVulnerabilityMetadata>()
         };
-        return just_checked;
     }
 
     public void UpdateStatus()
@@ -165,11 +164,11 @@ public class DependencyInfo
             {
                 State = EDependencyState.MINOR_VULNERABILITY;
             }
-            else if (LatestVersion != null && (SemanticVersion)GetParsedVersion() >= NuGetVersion.Parse(LatestVersion.FullVersion))
+            else if (LatestVersion != null && GetParsedVersion() >= NuGetVersion.Parse(LatestVersion.FullVersion))
             {
                 State = EDependencyState.UP_TO_DATE;
             }
-            else if (LatestMinorVersion != null && (SemanticVersion)GetParsedVersion() >= NuGetVersion.Parse(LatestMinorVersion.FullVersion))
+            else if (LatestMinorVersion != null && GetParsedVersion() >= NuGetVersion.Parse(LatestMinorVersion.FullVersion))
             {
                 State = EDependencyState.MINOR_UP_TO_DATE;
             }
