@@ -32,13 +32,13 @@ public class DependencyCheckService : IDependencyCheckService
     {
         // Only assemblies already loaded into this domain are listed; referenced assemblies that
         // were never loaded are added below by name and version.
-        var traceingAssembly = AppDomain.CurrentDomain
+        var loadedAssemblies = AppDomain.CurrentDomain
             .GetAssemblies();
 
-        var dependencies = new HashSet<DependencyInfo>(traceingAssembly
+        var dependencies = new HashSet<DependencyInfo>(loadedAssemblies
             .Select(a => DependencyInfo.Make(a.GetName())));
 
-        foreach (var assembly in traceingAssembly.ToArray())
+        foreach (var assembly in loadedAssemblies)
         {
             foreach (var dependency in assembly
                          .GetReferencedAssemblies()
@@ -66,9 +66,9 @@ public class DependencyCheckService : IDependencyCheckService
 
         // Each dependency is queried on its own at up to one per processor; cancellation stops new
         // work and fails the call.
-        await Parallel.ForEachAsync(dependencyInfos, options, async (dependencyInfo, tk) =>
+        await Parallel.ForEachAsync(dependencyInfos, options, async (dependencyInfo, token) =>
         {
-            await LoadDependencyStatus(dependencyInfo, tk);
+            await LoadDependencyStatus(dependencyInfo, token);
         });
     }
     
@@ -80,7 +80,7 @@ public class DependencyCheckService : IDependencyCheckService
         
         foreach (var repository in _nugetSources)
         {
-            var packageSearchMetadatas = await _PackageSearchMetadatas(repository, dependencyInfo, cache, cancellationToken);
+            var packageSearchMetadatas = await GetPackageSearchMetadatas(repository, dependencyInfo, cache, cancellationToken);
             packages.AddRange(packageSearchMetadatas);
         }
 
@@ -132,7 +132,7 @@ public class DependencyCheckService : IDependencyCheckService
         dependencyInfo.UpdateStatus();
     }
 
-    private async Task<IEnumerable<IPackageSearchMetadata>> _PackageSearchMetadatas(
+    private async Task<IEnumerable<IPackageSearchMetadata>> GetPackageSearchMetadatas(
         SourceRepository repository,
         DependencyInfo dependencyInfo,
         SourceCacheContext cache,

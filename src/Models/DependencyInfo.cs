@@ -125,20 +125,20 @@ public class DependencyInfo
         };
     }
 
-    public static DependencyInfo Make(IPackageSearchMetadata latest)
+    public static DependencyInfo Make(IPackageSearchMetadata metadata)
     {
-        return new DependencyInfo(latest.Identity.Id, latest.Identity.Version.ToString())
+        return new DependencyInfo(metadata.Identity.Id, metadata.Identity.Version.ToString())
         {
 
-            PackageIconUrl = latest.IconUrl?.ToString(),
+            PackageIconUrl = metadata.IconUrl?.ToString(),
 
-            PackageDetailsUrl = latest.PackageDetailsUrl?.ToString() ?? latest.ProjectUrl?.ToString(),
+            PackageDetailsUrl = metadata.PackageDetailsUrl?.ToString() ?? metadata.ProjectUrl?.ToString(),
 
-            Published = latest.Published,
+            Published = metadata.Published,
 
-            Authors = latest.Authors,
+            Authors = metadata.Authors,
 
-            Vulnerabilities = latest.Vulnerabilities ?? Array.Empty<PackageVulnerabilityMetadata>()
+            Vulnerabilities = metadata.Vulnerabilities ?? Array.Empty<PackageVulnerabilityMetadata>()
         };
     }
 
